@@ -45,10 +45,9 @@ namespace BRAVANIA.Flow.Abstractions.Metadata
         System
     }
 
-    /// <summary>Kind 0 means none was given.</summary>
     public enum ParamKind
     {
-        Enum = 1,
+        Enum,
         Variable
     }
 

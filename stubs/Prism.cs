@@ -64,7 +64,7 @@ namespace Prism.Dialogs
         bool TryGetValue<T>(string key, [MaybeNullWhen(false)] out T value);
     }
 
-    public class DialogParameters : IDialogParameters, IEnumerable<KeyValuePair<string, object>>
+    public class DialogParameters : IDialogParameters, IEnumerable
     {
         private readonly Dictionary<string, object> _values = new();
 
@@ -83,9 +83,7 @@ namespace Prism.Dialogs
             return false;
         }
 
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _values.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => _values.GetEnumerator();
     }
 
     public interface IDialogAware
