@@ -264,7 +264,7 @@ internal sealed class FlowOperatorPromptDialogViewModel
 
     private void CloseForCancellation()
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher is null || dispatcher.CheckAccess())
         {
             RequestClose.Invoke(ButtonResult.None);
