@@ -74,7 +74,7 @@ public class MessageBoxNode : FlowNodeBase
         var msg = HmiText.Interpolate(Message, context);
         var title = HmiText.Interpolate(Title, context);
         var buttons = ResolveButtons(Buttons);
-        var icon = ResolveIcon(MessageType);
+        var tone = ResolveTone(MessageType);
 
         // Without a prompt service the message is only logged and the node always takes the
         // success path.
@@ -87,7 +87,7 @@ public class MessageBoxNode : FlowNodeBase
         var result = await _operatorPrompt.ShowAsync(
             title,
             msg,
-            icon,
+            tone,
             buttons,
             cancellationToken: ct).ConfigureAwait(false);
         // A cancel closes the dialog with None; this check turns that into cancellation instead of
@@ -96,7 +96,7 @@ public class MessageBoxNode : FlowNodeBase
         return ToFlowResult(buttons, result);
     }
 
-    private FlowPromptTone ResolveIcon(string messageType)
+    private FlowPromptTone ResolveTone(string messageType)
     {
         switch (messageType)
         {
