@@ -296,16 +296,16 @@ public class TimerNode : FlowNodeBase
 
                 case "GetElapsed":
                     // GetElapsed reads without stopping; the timer keeps running.
-                    if (_timers.TryGetValue(TimerName, out var sw2))
+                    if (_timers.TryGetValue(TimerName, out var running))
                     {
-                        var elapsed2 = sw2.Elapsed.TotalMilliseconds;
+                        var runningElapsed = running.Elapsed.TotalMilliseconds;
                         if (!ResultVariable.IsEmpty)
                         {
-                            context.SetVariable(ResultVariable, elapsed2);
+                            context.SetVariable(ResultVariable, runningElapsed);
                         }
 
                         return Task.FromResult<FlowNodeResult>(
-                            Success(elapsed2, "Out"));
+                            Success(runningElapsed, "Out"));
                     }
 
                     return Task.FromResult<FlowNodeResult>(
